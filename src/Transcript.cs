@@ -32,30 +32,18 @@ public static partial class Transcript
     public static string ToTimestamped(IEnumerable<Segment> segments) =>
         string.Join(NL, segments.Select(s => $"[{Clock(s.Start)}] {s.Text.Trim()}"));
 
-    public static string ToSrt(IEnumerable<Segment> segments)
-    {
-        var sb = new StringBuilder();
-        int n = 0;
-        foreach (var s in segments)
-            sb.Append(++n).Append(NL)
-              .Append(Clock(s.Start)).Append(',').Append(Millis(s.Start)).Append(" --> ")
-              .Append(Clock(s.End)).Append(',').Append(Millis(s.End)).Append(NL)
-              .Append(s.Text.Trim()).Append(NL).Append(NL);
-        return sb.ToString();
-    }
+    /// <summary>SubRip cues numbered from 1: hh:mm:ss,mmm --> hh:mm:ss,mmm, the text, a blank line.</summary>
+    public static string ToSrt(IEnumerable<Segment> segments) =>
+        string.Concat(segments.Select((s, i) => $"{i + 1}{NL}{Cue(s, ',')}"));
 
-    public static string ToVtt(IEnumerable<Segment> segments)
-    {
-        var sb = new StringBuilder("WEBVTT").Append(NL).Append(NL);
-        foreach (var s in segments)
-            sb.Append(Clock(s.Start)).Append('.').Append(Millis(s.Start)).Append(" --> ")
-              .Append(Clock(s.End)).Append('.').Append(Millis(s.End)).Append(NL)
-              .Append(s.Text.Trim()).Append(NL).Append(NL);
-        return sb.ToString();
-    }
+    /// <summary>WEBVTT, a blank line, then cues hh:mm:ss.mmm --> hh:mm:ss.mmm, the text, a blank line.</summary>
+    public static string ToVtt(IEnumerable<Segment> segments) =>
+        "WEBVTT" + NL + NL + string.Concat(segments.Select(s => Cue(s, '.')));
+
+    private static string Cue(Segment s, char ms) =>
+        $"{Clock(s.Start)}{ms}{s.Start.Milliseconds:000} --> {Clock(s.End)}{ms}{s.End.Milliseconds:000}{NL}{s.Text.Trim()}{NL}{NL}";
 
     private static string Clock(TimeSpan t) => $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}";
-    private static string Millis(TimeSpan t) => $"{t.Milliseconds:000}";
 
     /// <summary>
     /// UTF-8; subtitles get a byte-order mark so that players which guess the code page read the
