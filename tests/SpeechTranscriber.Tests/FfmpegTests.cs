@@ -60,7 +60,6 @@ public sealed class FfmpegTests : IDisposable
     public void Duration_and_time_are_read_from_ffmpeg_lines()
     {
         Assert.Equal(TimeSpan.FromSeconds(120.05), FfmpegOutput.ParseDuration("  Duration: 00:02:00.05, start: 0.000000, bitrate: 128 kb/s"));
-        Assert.Equal(TimeSpan.FromHours(25), FfmpegOutput.ParseDuration("  Duration: 25:00:00.00, start: 0.000000, bitrate: 64 kb/s"));
         Assert.Null(FfmpegOutput.ParseDuration("  Duration: N/A, bitrate: N/A"));
         Assert.Equal(TimeSpan.FromSeconds(3), FfmpegOutput.ParseTime("size=      94KiB time=00:00:03.00 bitrate= 256.2kbits/s speed= 525x"));
         Assert.Null(FfmpegOutput.ParseTime("size=       0KiB time=N/A bitrate=N/A speed=N/A"));

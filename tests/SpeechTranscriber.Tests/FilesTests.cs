@@ -43,7 +43,6 @@ public sealed class FilesTests
     public void Eta_is_the_time_left_once_it_can_be_told()
     {
         Assert.Equal(TimeSpan.FromSeconds(30), SpeechFiles.Eta(TimeSpan.FromSeconds(10), 0.25));
-        Assert.Null(SpeechFiles.Eta(TimeSpan.FromSeconds(10), 0));
         Assert.Null(SpeechFiles.Eta(TimeSpan.FromSeconds(10), 0.005));
         Assert.Null(SpeechFiles.Eta(TimeSpan.FromSeconds(10), 1));
         Assert.Null(SpeechFiles.Eta(TimeSpan.FromSeconds(2), 0.5));

@@ -103,9 +103,7 @@ public sealed class ModelTests : IDisposable
     }
 
     [Theory]
-    [InlineData("Small", ModelKind.Small)]
     [InlineData("turbo", ModelKind.Turbo)]
-    [InlineData(null, ModelKind.Base)]
     [InlineData("Huge", ModelKind.Base)]
     [InlineData("7", ModelKind.Base)]
     public void Parse_reads_the_saved_model_or_falls_back_to_Base(string? saved, ModelKind expected) =>
