@@ -56,7 +56,7 @@ public sealed class FileItem : INotifyPropertyChanged
         EditedText = null;
         LiveText = "";
         _error = null;
-        Progress = 0;
+        _progress = 0;
         Refresh();
     }
 
@@ -80,7 +80,7 @@ public sealed class FileItem : INotifyPropertyChanged
         Language = result.Language;
         Took = took;
         State = ItemState.Done;
-        Progress = 1;
+        _progress = 1;
         Refresh();
     }
 
