@@ -1032,9 +1032,10 @@ public partial class MainWindow : Window
                 SetStatus("copied");
                 return;
             }
-            catch (System.Runtime.InteropServices.COMException)
+            catch (System.Runtime.InteropServices.COMException ex)
             {
-                System.Threading.Thread.Sleep(60);
+                if (i == 4) SetStatus("err_generic", ex.Message);
+                else System.Threading.Thread.Sleep(60);
             }
         }
     }
@@ -1114,7 +1115,7 @@ public partial class MainWindow : Window
             if (m.Success && Version.TryParse(m.Groups[1].Value.Trim(), out var latest)
                 && Version.TryParse(AppVersion, out var current) && latest > current)
             {
-                _updateVersion = latest.ToString(3);
+                _updateVersion = latest.ToString(latest.Build < 0 ? 2 : 3);
                 lblBannerMsg.Text = string.Format(T("update_msg"), _updateVersion);
                 lblBannerDownload.Text = T("update_download");
                 bannerPanel.Visibility = Visibility.Visible;
