@@ -56,7 +56,7 @@ public static class TranscriptionEngine
         resp.EnsureSuccessStatusCode();
 
         // A 200 to a range request means the server ignored it: start over, don't splice.
-        var resumed = have > 0 && resp.StatusCode == System.Net.HttpStatusCode.PartialContent;
+        var resumed = have > 0 && resp.StatusCode == HttpStatusCode.PartialContent;
         if (!resumed) have = 0;
 
         await using (var fs = new FileStream(part, resumed ? FileMode.Open : FileMode.Create,
@@ -65,9 +65,9 @@ public static class TranscriptionEngine
             if (resumed)
             {
                 // The hash has to cover the bytes already on disk too.
-                var buf0 = new byte[1 << 20];
-                int e;
-                while ((e = await fs.ReadAsync(buf0, ct)) > 0) sha.AppendData(buf0, 0, e);
+                var onDisk = new byte[1 << 20];
+                int read;
+                while ((read = await fs.ReadAsync(onDisk, ct)) > 0) sha.AppendData(onDisk, 0, read);
                 fs.Seek(0, SeekOrigin.End);
             }
             await using var net = await resp.Content.ReadAsStreamAsync(ct);
@@ -237,6 +237,6 @@ public static class TranscriptionEngine
             var resolved = language is "" or "auto";
             return new TranscribeResult(clean, resolved ? detected : language);
         }
-        finally { factory?.Dispose(); }
+        finally { factory.Dispose(); }
     }
 }
