@@ -339,7 +339,7 @@ public partial class MainWindow : Window
         _isDark = SpeechSettings.Flag(v, "dark");
         _model = ModelInfo.Parse(v.GetValueOrDefault("model"));
         // Only "auto" or a code listed in SpeechLangs is accepted; anything else becomes "auto".
-        _speechLang = v.TryGetValue("speech", out var sl) && (sl == "auto" || SpeechLangs.Any(l => l.code == sl)) ? sl! : "auto";
+        _speechLang = v.TryGetValue("speech", out var sl) && (sl == "auto" || SpeechLangs.Any(l => l.code == sl)) ? sl : "auto";
         _translate = SpeechSettings.Flag(v, "translate");
         _autoSave = SpeechSettings.Flag(v, "autosave");
         // TXT is on by default when the key is absent.
@@ -575,7 +575,7 @@ public partial class MainWindow : Window
         foreach (var c in new Control[] { comboModel, comboLanguage, chkTranslate, chkAutoSave })
             c.IsEnabled = !_busy;
         foreach (var c in new Control[] { chkSaveTxt, chkSaveSrt, chkSaveVtt })
-            c.IsEnabled = !_busy && (_autoSave);
+            c.IsEnabled = !_busy && _autoSave;
         btnClearFiles.IsEnabled = !_busy;
 
         int pending = Pending.Count;
@@ -956,11 +956,11 @@ public partial class MainWindow : Window
         }
         else if (_timestamps && canEdit)
         {
-            txtOutput.Text = Transcript.ToTimestamped(f.Segments!);
+            txtOutput.Text = Transcript.ToTimestamped(f.Segments);
         }
         else
         {
-            txtOutput.Text = f.EditedText ?? (canEdit ? Transcript.ToPlainText(f.Segments!) : "");
+            txtOutput.Text = f.EditedText ?? (canEdit ? Transcript.ToPlainText(f.Segments) : "");
         }
 
         _showingText = false;
@@ -999,7 +999,7 @@ public partial class MainWindow : Window
     {
         if (_showingText || _current is not { State: ItemState.Done } f || _timestamps) return;
 
-        string original = Transcript.ToPlainText(f.Segments!);
+        string original = Transcript.ToPlainText(f.Segments);
         // Text equal to the generated transcript clears EditedText, so "edited" disappears when
         // the user reverts the change.
         f.EditedText = txtOutput.Text == original ? null : txtOutput.Text;
@@ -1021,7 +1021,7 @@ public partial class MainWindow : Window
         if (_current is not { State: ItemState.Done } f) return;
         // With timestamps on, the timestamped text is copied without edits; otherwise the edited
         // plain text is copied.
-        string text = _timestamps ? Transcript.ToTimestamped(f.Segments!) : Render(f, ".txt");
+        string text = _timestamps ? Transcript.ToTimestamped(f.Segments) : Render(f, ".txt");
 
         // schránka je občas dočasne obsadená inou appkou
         for (int i = 0; i < 5; i++)
@@ -1059,7 +1059,7 @@ public partial class MainWindow : Window
         try
         {
             // With timestamps on, a TXT export writes the timestamped form.
-            string text = ext == ".txt" && _timestamps ? Transcript.ToTimestamped(f.Segments!) : Render(f, ext);
+            string text = ext == ".txt" && _timestamps ? Transcript.ToTimestamped(f.Segments) : Render(f, ext);
             Transcript.Write(dlg.FileName, text, ext != ".txt");
             SetStatus("saved_to", dlg.FileName);
         }
