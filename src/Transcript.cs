@@ -40,8 +40,8 @@ public static partial class Transcript
     public static string ToVtt(IEnumerable<Segment> segments) =>
         "WEBVTT" + NL + NL + string.Concat(segments.Select(s => Cue(s, '.')));
 
-    private static string Cue(Segment s, char ms) =>
-        $"{Clock(s.Start)}{ms}{s.Start.Milliseconds:000} --> {Clock(s.End)}{ms}{s.End.Milliseconds:000}{NL}{s.Text.Trim()}{NL}{NL}";
+    private static string Cue(Segment s, char decimalSeparator) =>
+        $"{Clock(s.Start)}{decimalSeparator}{s.Start.Milliseconds:000} --> {Clock(s.End)}{decimalSeparator}{s.End.Milliseconds:000}{NL}{s.Text.Trim()}{NL}{NL}";
 
     private static string Clock(TimeSpan t) => $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}";
 

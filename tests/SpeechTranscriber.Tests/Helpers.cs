@@ -80,7 +80,7 @@ sealed class LocalServer : IDisposable
                 int from = LastRange is { } r ? int.Parse(r["bytes=".Length..].TrimEnd('-')) : 0;
                 if (from > 0)
                 {
-                    c.Response.StatusCode = 206;
+                    c.Response.StatusCode = (int)HttpStatusCode.PartialContent;
                     c.Response.AddHeader("Content-Range", $"bytes {from}-{body.Length - 1}/{body.Length}");
                 }
                 c.Response.ContentLength64 = body.Length - from;
